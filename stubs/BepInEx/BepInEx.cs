@@ -1,0 +1,87 @@
+// Stand-in for the mod loader (BepInEx): the plugin attributes, BaseUnityPlugin with its Config
+// and Logger, Paths.ConfigPath, and the Chainloader that adds every [BepInPlugin] type of an
+// assembly to one GameObject, as the loader does when the game starts.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class BepInPlugin : Attribute
+    {
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public string GUID { get; }
+        public string Name { get; }
+        public string Version { get; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class BepInDependency : Attribute
+    {
+        [Flags]
+        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
+        public string DependencyGUID { get; }
+        public DependencyFlags Flags { get; }
+    }
+
+    public static class Paths
+    {
+        /// <summary>BepInEx/config under the working directory unless set.</summary>
+        public static string ConfigPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
+    }
+
+    public abstract class BaseUnityPlugin : MonoBehaviour
+    {
+        protected BaseUnityPlugin()
+        {
+            BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>();
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), true);
+            Logger = new ManualLogSource(info.Name);
+        }
+
+        public ConfigFile Config { get; }
+        protected ManualLogSource Logger { get; }
+    }
+}
+
+namespace BepInEx.Bootstrap
+{
+    public static class Chainloader
+    {
+        /// <summary>Adds every type of the assembly that carries [BepInPlugin] to one new GameObject,
+        /// which sends each its Awake.</summary>
+        public static List<BaseUnityPlugin> LoadPlugins(Assembly assembly)
+        {
+            var manager = new GameObject("BepInEx_Manager");
+            var plugins = new List<BaseUnityPlugin>();
+            foreach (Type type in assembly.GetTypes())
+                if (typeof(BaseUnityPlugin).IsAssignableFrom(type) && type.GetCustomAttribute<BepInPlugin>() != null)
+                    plugins.Add((BaseUnityPlugin)manager.AddComponent(type));
+            return plugins;
+        }
+    }
+}
+
+namespace BepInEx.Logging
+{
+    public sealed class ManualLogSource
+    {
+        public ManualLogSource(string sourceName) => SourceName = sourceName;
+        public string SourceName { get; }
+
+        /// <summary>Stand-in's own: where log lines go (standard output unless replaced).</summary>
+        public static Action<string> Output { get; set; } = line => System.Console.WriteLine(line);
+
+        public void LogInfo(object data) => Log("Info", data);
+        public void LogWarning(object data) => Log("Warning", data);
+        public void LogError(object data) => Log("Error", data);
+        private void Log(string level, object data) => Output($"[{level,-7}:{SourceName,10}] {data}");
+    }
+}
