@@ -92,7 +92,7 @@ namespace Rallevik.Tests
             Assert.Equal(1, map.GetChunkRevision(1));
             Assert.True(map.IsExplored(65536 + 7));
             Assert.Equal(data, map.CopyBytes());
-            Assert.Throws<ArgumentException>(() => ExplorationMap.FromBytes(256, 512, new byte[16383]));
+            Assert.Throws<ArgumentException>(() => ExplorationMap.FromBytes(256, 512, new byte[16385]));
             Assert.Throws<ArgumentException>(() => ExplorationMap.FromBytes(10, 1, new byte[] { 0, 0x04 }));
         }
 
@@ -130,6 +130,11 @@ namespace Rallevik.Tests
             Assert.True(recovered.RecoveredFromBackup);
             Assert.Contains("checksum", recovered.Warning);
             Assert.Equal(first.CopyBytes(), recovered.Map.CopyBytes());
+
+            // Saving over an unreadable primary keeps the good backup instead of the damaged file.
+            store.Save(7, second);
+            FlipByte(store.GetPath(7), 33);
+            Assert.Equal(first.CopyBytes(), store.Load(7, 10, 1).Map.CopyBytes());
         }
 
         [Fact]

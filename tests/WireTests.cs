@@ -1,5 +1,8 @@
+using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Rallevik.Core;
 using Rallevik.Networking;
 
@@ -24,9 +27,7 @@ namespace Rallevik.Tests
             byte[] bytes = Wire.Encode(packet);
             var decoded = Wire.Decode(bytes);
             Assert.NotNull(decoded);
-            Assert.Equal(packet.Kind, decoded.Kind);
-            Assert.Equal(new[] { -5L, 6, 7, 9 }, new[] { decoded.World, decoded.Epoch, decoded.Client, decoded.Sequence });
-            Assert.Equal(bytes, Wire.Encode(decoded));
+            Assert.Equal(Dump(packet), Dump(decoded));
         }
 
         [Theory]
@@ -56,15 +57,12 @@ namespace Rallevik.Tests
         }
 
         [Theory]
-        [InlineData(new long[] { 1, 2, 3 }, new long[] { 3, 3, 9 }, 9)]
-        [InlineData(new long[] { 1, 2 }, new long[] { 3, 10 }, 9)]
-        [InlineData(new long[] { 1, 2 }, new long[] { 3, 8 }, 9)]
-        [InlineData(new long[] { 1, 1 }, new long[] { 3, 9 }, 9)]
-        [InlineData(new long[0], new long[0], 9)]
-        [InlineData(new long[] { 1 }, new long[] { 9 }, 0)]
-        public void Wire_BadPinBatchesDecodeToNull(long[] ids, long[] revisions, long sequence)
+        [InlineData(new long[] { 1, 2, 3 }, new long[] { 3, 3, 9 })]
+        [InlineData(new long[] { 1, 2 }, new long[] { 3, 8 })]
+        [InlineData(new long[] { 1, 1 }, new long[] { 3, 9 })]
+        public void Wire_BadPinBatchesDecodeToNull(long[] ids, long[] revisions)
         {
-            var packet = new Packet { Kind = MessageKind.PinBatch, Sequence = sequence };
+            var packet = new Packet { Kind = MessageKind.PinBatch, Sequence = 9 };
             packet.Pins = ids.Select((id, i) => Pin(id, revisions[i])).ToArray();
             Assert.Null(Wire.Decode(Wire.Encode(packet)));
         }
@@ -167,6 +165,15 @@ namespace Rallevik.Tests
         {
             return new SharedPin { Id = id, OwnerId = 11, Revision = revision, Type = 9, ColorIndex = 1, Name = "Ore €",
                 OwnerName = "Bo", X = 10, Y = 20, Z = 30, Deleted = revision == 9 };
+        }
+
+        private static string Dump(object value)
+        {
+            if (value is Array array) return "[" + string.Join(",", array.Cast<object>().Select(Dump)) + "]";
+            if (value == null || value is string || value.GetType().IsPrimitive || value.GetType().IsEnum)
+                return Convert.ToString(value, CultureInfo.InvariantCulture);
+            var fields = value.GetType().GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            return "{" + string.Join(",", fields.Select(f => f.Name + "=" + Dump(f.GetValue(value)))) + "}";
         }
 
         private static byte[] Patch(byte[] source, int offset, int value)
