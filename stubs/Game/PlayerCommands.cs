@@ -102,7 +102,7 @@ public static class PlayerCommands
     {
         float alpha = 1f;
         for (Transform t = obj.transform; t != null; t = t.parent)
-            if (t.GetComponent<CanvasGroup>() is CanvasGroup group) alpha *= group.alpha;
+            if (t.GetComponent<CanvasGroup>() is CanvasGroup group && group.enabled) alpha *= group.alpha;
         return alpha;
     }
 

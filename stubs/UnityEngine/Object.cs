@@ -113,7 +113,7 @@ namespace UnityEngine
             if (m_destroyed) return;
             foreach (Transform child in transform.m_children.ToArray()) child.gameObject.DestroyNow();
             foreach (Component component in m_components.ToArray()) component.DestroyNow();
-            transform.SetParent(null);
+            transform.SetParent(null, false);
             m_destroyed = true;
             EngineLoop.Unregister(this);
         }
@@ -159,11 +159,14 @@ namespace UnityEngine
 
         public void SetParent(Transform parent) => SetParent(parent, true);
 
+        /// <summary>With worldPositionStays the world position is kept, otherwise the local one.</summary>
         public void SetParent(Transform parent, bool worldPositionStays)
         {
+            Vector3 world = worldPositionStays ? position : default;
             m_parent?.m_children.Remove(this);
             m_parent = parent;
             parent?.m_children.Add(this);
+            if (worldPositionStays) position = world;
         }
     }
 

@@ -182,9 +182,11 @@ namespace UnityEngine
             }
         }
 
-        internal Vector3 lossyScale => parent != null ? Vector3.Scale(parent.localScale, (parent as RectTransform)?.lossyScale ?? Vector3.one) : Vector3.one;
+        /// <summary>Its own scale times that of each RectTransform above it.</summary>
+        internal Vector3 WorldScale => Vector3.Scale(localScale, parent is RectTransform owner ? owner.WorldScale : Vector3.one);
 
-        /// <summary>The pivot's world position; rotation is kept but left out.</summary>
+        /// <summary>The pivot's world position, from the parent's rect, the anchors, the pivot and the
+        /// scales above; rotation is kept but left out.</summary>
         public override Vector3 position
         {
             get
@@ -195,16 +197,23 @@ namespace UnityEngine
                 Vector2 low = area.min + Vector2.Scale(area.size, anchorMin);
                 Vector2 high = area.min + Vector2.Scale(area.size, anchorMax);
                 Vector2 local = low + Vector2.Scale(high - low, pivot) + anchoredPosition;
-                return owner.position + Vector3.Scale(local, Vector3.Scale(owner.localScale, owner.lossyScale));
+                return owner.position + Vector3.Scale(local, owner.WorldScale);
             }
-            set { }
+            set
+            {
+                // A root overlay canvas stays where the screen puts it; anything else moves its
+                // anchored position by the change, measured in its parent's units.
+                if (IsScreen) return;
+                Vector3 change = value - position, scale = parent is RectTransform owner ? owner.WorldScale : Vector3.one;
+                anchoredPosition += new Vector2(change.x / scale.x, change.y / scale.y);
+            }
         }
 
         /// <summary>Bottom left, top left, top right, bottom right.</summary>
         public void GetWorldCorners(Vector3[] corners)
         {
             Rect area = rect;
-            Vector3 origin = position, scale = Vector3.Scale(localScale, lossyScale);
+            Vector3 origin = position, scale = WorldScale;
             corners[0] = origin + Vector3.Scale(new Vector3(area.xMin, area.yMin, 0), scale);
             corners[1] = origin + Vector3.Scale(new Vector3(area.xMin, area.yMax, 0), scale);
             corners[2] = origin + Vector3.Scale(new Vector3(area.xMax, area.yMax, 0), scale);
@@ -224,7 +233,7 @@ namespace UnityEngine
 
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screen, Camera camera, out Vector2 local)
         {
-            Vector3 scale = Vector3.Scale(rect.localScale, rect.lossyScale);
+            Vector3 scale = rect.WorldScale;
             Vector2 offset = screen - (Vector2)rect.position;
             local = new Vector2(offset.x / scale.x, offset.y / scale.y);
             return true;
