@@ -96,8 +96,9 @@ public sealed class Minimap : MonoBehaviour
         m_explored = new BitArray(TextureSize * TextureSize);
         m_exploredOthers = new BitArray(TextureSize * TextureSize);
         m_fogTexture = new Texture2D(TextureSize, TextureSize);
-        for (int y = 0; y < TextureSize; y++)
-            for (int x = 0; x < TextureSize; x++) m_fogTexture.SetPixel(x, y, Color.white);
+        var fog = new Color32[TextureSize * TextureSize];
+        System.Array.Fill(fog, new Color32(255, 255, 255, 255));
+        m_fogTexture.SetPixels32(fog);
         m_fogTexture.Apply(false, false);
         m_mapImageLarge.texture = m_fogTexture;
         m_hasGenerated = true;
