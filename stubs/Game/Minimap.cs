@@ -96,8 +96,9 @@ public sealed class Minimap : MonoBehaviour
         m_explored = new BitArray(TextureSize * TextureSize);
         m_exploredOthers = new BitArray(TextureSize * TextureSize);
         m_fogTexture = new Texture2D(TextureSize, TextureSize);
-        for (int y = 0; y < TextureSize; y++)
-            for (int x = 0; x < TextureSize; x++) m_fogTexture.SetPixel(x, y, Color.white);
+        var fog = new Color32[TextureSize * TextureSize];
+        System.Array.Fill(fog, new Color32(255, 255, 255, 255));
+        m_fogTexture.SetPixels32(fog);
         m_fogTexture.Apply(false, false);
         m_mapImageLarge.texture = m_fogTexture;
         m_hasGenerated = true;
@@ -137,6 +138,7 @@ public sealed class Minimap : MonoBehaviour
         var pin = new PinData { m_pos = pos, m_type = type, m_name = name ?? "", m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_author = author };
         pin.m_uiElement = Rect("pin", _pinRoot, new Vector2(.5f, .5f), new Vector2(.5f, .5f), Vector2.zero, new Vector2(20, 20));
         pin.m_iconElement = pin.m_uiElement.gameObject.AddComponent<Image>();
+        if (pin.m_name.Length > 0) NameText(pin);
         m_pins.Add(pin);
         m_pinUpdateRequired = true;
         return pin;
@@ -183,12 +185,13 @@ public sealed class Minimap : MonoBehaviour
             RemovePin(m_playerPins[m_playerPins.Count - 1]);
             m_playerPins.RemoveAt(m_playerPins.Count - 1);
         }
-        while (m_playerPins.Count < others.Count) m_playerPins.Add(AddPin(Vector3.zero, PinType.Player, "", false, false));
+        for (int i = m_playerPins.Count; i < others.Count; i++)
+            m_playerPins.Add(AddPin(others[i].m_position, PinType.Player, others[i].m_name, false, false));
         for (int i = 0; i < others.Count; i++)
         {
             PinData pin = m_playerPins[i];
+            if (pin.m_pos == others[i].m_position && pin.m_name == others[i].m_name) continue;
             pin.m_pos = others[i].m_position;
-            if (pin.m_name == others[i].m_name) continue;
             pin.m_name = others[i].m_name;
             m_pinUpdateRequired = true;
         }
@@ -201,15 +204,21 @@ public sealed class Minimap : MonoBehaviour
         foreach (PinData pin in m_pins)
         {
             pin.m_uiElement.anchoredPosition = new Vector2(pin.m_pos.x, pin.m_pos.z) / m_pixelSize / TextureSize * 256f;
-            if (pin.m_NamePinData == null && pin.m_name.Length > 0) pin.m_NamePinData = new PinNameData(pin);
-            if (pin.m_NamePinData == null) continue;
-            if (!pin.m_NamePinData.PinNameText)
-            {
-                RectTransform label = Rect("name", pin.m_uiElement, new Vector2(.5f, 0), new Vector2(.5f, 0), new Vector2(0, -10), new Vector2(160, 20));
-                pin.m_NamePinData.PinNameText = label.gameObject.AddComponent<TextMeshProUGUI>();
-            }
+            if (pin.m_NamePinData != null || pin.m_name.Length > 0) NameText(pin).text = pin.m_name;
+        }
+    }
+
+    /// <summary>The pin's name label, made under its UI element when it has none yet.</summary>
+    private static TMP_Text NameText(PinData pin)
+    {
+        pin.m_NamePinData ??= new PinNameData(pin);
+        if (!pin.m_NamePinData.PinNameText)
+        {
+            RectTransform label = Rect("name", pin.m_uiElement, new Vector2(.5f, 0), new Vector2(.5f, 0), new Vector2(0, -10), new Vector2(160, 20));
+            pin.m_NamePinData.PinNameText = label.gameObject.AddComponent<TextMeshProUGUI>();
             pin.m_NamePinData.PinNameText.text = pin.m_name;
         }
+        return pin.m_NamePinData.PinNameText;
     }
 
     /// <summary>Stand-in's own, a double-click: a saved pin with an empty name, the name input,

@@ -23,6 +23,7 @@ namespace UnityEngine
         public int height { get; }
         public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
+        public void SetPixels32(Color32[] colors) => colors.CopyTo(_pixels, 0);
 
         /// <summary>Uploads the pixels; what was uploaded last is what the screen shows.</summary>
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
