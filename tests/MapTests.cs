@@ -47,22 +47,28 @@ namespace Rallevik.Tests
         public void AClientSendsANewPinToTheHostOnceItsNameIsTyped()
         {
             using var game = Client(out var host);
+            // Names are looked for every 0.15 s, the network runs every 0.1 s: the pin is placed just
+            // after a look, so the host answers the unnamed capture before the typed name is seen.
+            game.Frames(1, .06f);
             game.Type("pin Camp 50 60 3");
-            // The pin is captured before its name is typed, so the scripted host answers each edit until the named one.
-            PinEdit edit = null;
-            for (int revision = 1; revision < 5 && edit?.Name != "Camp"; revision++)
-            {
-                game.Frames(3);
-                var sent = host.Packets().Single(p => p.Kind == MessageKind.PinEdit);
-                edit = sent.PinEdit;
-                host.Send(new Packet { Kind = MessageKind.PinResult, Sequence = sent.Sequence, Accepted = true, Pins = new[] { new SharedPin
-                    { Id = edit.Id, OwnerId = 5, Revision = revision, Name = edit.Name, Type = edit.Type, X = edit.X, Z = edit.Z } } });
-            }
-            Assert.Equal(("Camp", 3, 50f, 60f, false), (edit.Name, edit.Type, edit.X, edit.Z, edit.Deleted));
+            game.Frames(1, .05f);
+            var capture = host.Packets().Single(p => p.Kind == MessageKind.PinEdit);
+            Assert.Equal(("", 0L), (capture.PinEdit.Name, capture.PinEdit.ExpectedRevision));
+            host.Send(Result(capture, 2));
+            game.Frames(1, .02f);
+            game.Frames(1);
+            var named = host.Packets().Single(p => p.Kind == MessageKind.PinEdit);
+            var edit = named.PinEdit;
+            Assert.Equal(("Camp", 2L, 3, 50f, 60f, false), (edit.Name, edit.ExpectedRevision, edit.Type, edit.X, edit.Z, edit.Deleted));
+            host.Send(Result(named, 3));
             game.Frames(3);
             Assert.Contains("1 shared pins (0 pending)", game.Status());
             Assert.False(Minimap.instance.Pins.Single(p => p.m_name == "Camp").m_save);
         }
+
+        private static Packet Result(Packet sent, long revision) => new Packet { Kind = MessageKind.PinResult, Sequence = sent.Sequence, Accepted = true,
+            Pins = new[] { new SharedPin { Id = sent.PinEdit.Id, OwnerId = 5, Revision = revision, Name = sent.PinEdit.Name, Type = sent.PinEdit.Type,
+                X = sent.PinEdit.X, Z = sent.PinEdit.Z } } };
 
         [Fact]
         public void TheHostCommitsAPinEditAndItsBatchPutsThePinOnAClientMap()

@@ -120,7 +120,7 @@ namespace Rallevik
                     // the pin, so it is sent first and the pin is then left as it is.
                     if (!preserveLocal && !entry.Removed && !Same(local, entry.Observed))
                     {
-                        local.ExpectedRevision = entry.Record.Revision;
+                        local.ExpectedRevision = record.Revision;
                         entry.Observed = local;
                         _changed(local);
                         preserveLocal = true;
