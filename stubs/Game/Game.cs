@@ -135,6 +135,5 @@ namespace Splatform
 {
     public struct PlatformUserID
     {
-        public string m_userID;
     }
 }

@@ -13,7 +13,7 @@ using UnityEngine.UI;
 
 public sealed class Minimap : MonoBehaviour
 {
-    public enum PinType { Icon0 = 0, Icon1 = 1, Icon2 = 2, Icon3 = 3, Player = 10 }
+    public enum PinType { Icon0 = 0, Player = 10 }
 
     public sealed class PinData
     {
@@ -22,7 +22,6 @@ public sealed class Minimap : MonoBehaviour
         public Vector3 m_pos;
         public bool m_save, m_checked;
         public long m_ownerID;
-        public PlatformUserID m_author;
         public RectTransform m_uiElement;
         public Image m_iconElement;
         public PinNameData m_NamePinData;
@@ -31,8 +30,7 @@ public sealed class Minimap : MonoBehaviour
     /// <summary>The name label of a pin; its text is made by the map's next pin update.</summary>
     public sealed class PinNameData
     {
-        public PinNameData(PinData pin) => ParentPin = pin;
-        public PinData ParentPin { get; }
+        public PinNameData(PinData pin) { }
         public TMP_Text PinNameText { get; internal set; }
     }
 
@@ -135,7 +133,7 @@ public sealed class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, PlatformUserID author = default)
     {
-        var pin = new PinData { m_pos = pos, m_type = type, m_name = name ?? "", m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_author = author };
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name ?? "", m_save = save, m_checked = isChecked, m_ownerID = ownerID };
         pin.m_uiElement = Rect("pin", _pinRoot, new Vector2(.5f, .5f), new Vector2(.5f, .5f), Vector2.zero, new Vector2(20, 20));
         pin.m_iconElement = pin.m_uiElement.gameObject.AddComponent<Image>();
         if (pin.m_name.Length > 0) NameText(pin);

@@ -15,13 +15,10 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleCommand
     {
-        public readonly string Command, Description;
         private readonly ConsoleEvent _action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false)
         {
-            Command = command;
-            Description = description;
             _action = action;
             s_commands[command] = this;
         }
@@ -32,7 +29,6 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
     }
 
@@ -48,7 +44,7 @@ public class Terminal : MonoBehaviour
             AddString("Unknown command: " + words[0]);
             return;
         }
-        command.Run(new ConsoleEventArgs { Args = words, FullLine = line, Context = this });
+        command.Run(new ConsoleEventArgs { Args = words, Context = this });
     }
 }
 

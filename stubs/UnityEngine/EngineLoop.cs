@@ -77,7 +77,6 @@ namespace UnityEngine
     {
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float time => unscaledTime;
         public static float deltaTime => unscaledDeltaTime;
         public static int frameCount { get; private set; }
 
@@ -115,7 +114,6 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Escape = 27,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
+        F10 = 291
     }
 }

@@ -145,8 +145,6 @@ namespace UnityEngine
         private Vector3 _localPosition;
 
         public Transform parent { get => m_parent; set => SetParent(value); }
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
         public Vector3 localScale { get; set; } = Vector3.one;
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }

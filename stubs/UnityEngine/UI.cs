@@ -81,7 +81,7 @@ namespace UnityEngine.UI
 
     public sealed class CanvasScaler : Behaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
+        public enum ScaleMode { ScaleWithScreenSize }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
         public float matchWidthOrHeight { get; set; }
@@ -89,7 +89,7 @@ namespace UnityEngine.UI
 
     public struct Navigation
     {
-        public enum Mode { None = 0, Automatic = 3 }
+        public enum Mode { None = 0 }
         public Mode mode { get; set; }
     }
 
@@ -105,7 +105,7 @@ namespace UnityEngine.UI
         public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
-        public Navigation navigation { get; set; } = new Navigation { mode = Navigation.Mode.Automatic };
+        public Navigation navigation { get; set; }
         public ColorBlock colors { get; set; } = new ColorBlock { disabledColor = new Color(.78f, .78f, .78f, .5f), fadeDuration = .1f };
     }
 }
@@ -116,8 +116,8 @@ namespace TMPro
     using UnityEngine.UI;
 
     public enum TextAlignmentOptions { MidlineLeft, Center, MidlineRight }
-    public enum TextWrappingModes { NoWrap, Normal }
-    public enum TextOverflowModes { Overflow, Ellipsis }
+    public enum TextWrappingModes { NoWrap }
+    public enum TextOverflowModes { Ellipsis }
 
     public sealed class TMP_FontAsset : Object
     {
@@ -143,7 +143,7 @@ namespace TMPro
         public float fontSize { get; set; } = 36f;
         public bool richText { get; set; } = true;
         public TextAlignmentOptions alignment { get; set; }
-        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+        public TextWrappingModes textWrappingMode { get; set; }
         public TextOverflowModes overflowMode { get; set; }
     }
 
