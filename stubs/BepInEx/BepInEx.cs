@@ -69,8 +69,8 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public ManualLogSource(string sourceName) => SourceName = sourceName;
-        public string SourceName { get; }
+        private readonly string _sourceName;
+        public ManualLogSource(string sourceName) => _sourceName = sourceName;
 
         /// <summary>Stand-in's own: where log lines go (standard output unless replaced).</summary>
         public static Action<string> Output { get; set; } = line => System.Console.WriteLine(line);
@@ -78,6 +78,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        private void Log(string level, object data) => Output($"[{level,-7}:{SourceName,10}] {data}");
+        private void Log(string level, object data) => Output($"[{level,-7}:{_sourceName,10}] {data}");
     }
 }

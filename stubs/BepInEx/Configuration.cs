@@ -19,17 +19,16 @@ namespace BepInEx.Configuration
 
     public sealed class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
-        public T MinValue { get; }
-        public T MaxValue { get; }
+        private readonly T _min, _max;
+        public AcceptableValueRange(T minValue, T maxValue) { _min = minValue; _max = maxValue; }
 
         internal override object Clamp(object value)
         {
             var item = (T)value;
-            return item.CompareTo(MinValue) < 0 ? MinValue : item.CompareTo(MaxValue) > 0 ? MaxValue : item;
+            return item.CompareTo(_min) < 0 ? _min : item.CompareTo(_max) > 0 ? _max : item;
         }
 
-        internal override string Describe() => $"# Acceptable value range: From {ConfigFile.Write(MinValue)} to {ConfigFile.Write(MaxValue)}";
+        internal override string Describe() => $"# Acceptable value range: From {ConfigFile.Write(_min)} to {ConfigFile.Write(_max)}";
     }
 
     public sealed class ConfigDescription
@@ -89,7 +88,7 @@ namespace BepInEx.Configuration
             Read();
         }
 
-        public string ConfigFilePath { get; }
+        private string ConfigFilePath { get; }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));

@@ -48,7 +48,7 @@ public sealed class Minimap : MonoBehaviour
     private bool m_pinUpdateRequired;
     private readonly List<PinData> m_pins = new List<PinData>();
     private List<PinData> m_playerPins = new List<PinData>();
-    private PinData m_namePin;
+    private PinData m_namePin, _nameInput;
     private RectTransform _pinRoot;
 
     public static bool IsOpen() => instance && instance.m_largeRoot.activeSelf;
@@ -98,7 +98,6 @@ public sealed class Minimap : MonoBehaviour
         System.Array.Fill(fog, new Color32(255, 255, 255, 255));
         m_fogTexture.SetPixels32(fog);
         m_fogTexture.Apply(false, false);
-        m_mapImageLarge.texture = m_fogTexture;
         m_hasGenerated = true;
     }
 
@@ -164,11 +163,9 @@ public sealed class Minimap : MonoBehaviour
         return best;
     }
 
-    /// <summary>Shown once a new pin is placed and m_namePin set; the player then types its name.</summary>
+    /// <summary>Shown once a new pin is placed and m_namePin set: what the player types next names that pin.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void ShowPinNameInput(Vector3 pos)
-    {
-    }
+    private void ShowPinNameInput(Vector3 pos) => _nameInput = m_namePin;
 
     /// <summary>A Player pin for each other player in the game's player list, at their position.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -226,8 +223,8 @@ public sealed class Minimap : MonoBehaviour
         PinData pin = AddPin(pos, type, "", true, false);
         m_namePin = pin;
         ShowPinNameInput(pos);
-        pin.m_name = typedName;
-        m_namePin = null;
+        _nameInput.m_name = typedName;
+        _nameInput = m_namePin = null;
         m_pinUpdateRequired = true;
         return pin;
     }

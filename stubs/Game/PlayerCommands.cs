@@ -74,7 +74,7 @@ public static class PlayerCommands
         {
             if (!obj.activeInHierarchy || !(obj.transform is RectTransform rect)) continue;
             Vector3 at = rect.position;
-            foreach (Graphic graphic in obj.GetComponents())
+            foreach (Graphic graphic in obj.m_components.OfType<Graphic>())
             {
                 if (!graphic.enabled) continue;
                 if (graphic is TMP_Text text)
@@ -93,8 +93,6 @@ public static class PlayerCommands
     }
 
     private static string F(FormattableString text) => text.ToString(CultureInfo.InvariantCulture);
-
-    private static IEnumerable<Graphic> GetComponents(this GameObject obj) => obj.GetComponentsInChildren<Graphic>(false).Where(g => g.gameObject == obj);
 
     private static string Path(GameObject obj) => obj.transform.parent == null ? obj.name : Path(obj.transform.parent.gameObject) + "/" + obj.name;
 

@@ -44,7 +44,7 @@ public sealed class ZDO
     public long GetOwner() => m_owner;
     public int GetPrefab() => m_prefab;
     public long GetLong(int hash, long defaultValue = 0) => _longs.TryGetValue(hash, out long value) ? value : defaultValue;
-    public void Set(int hash, long value) => _longs[hash] = value;
+    internal void Set(int hash, long value) => _longs[hash] = value;
 }
 
 public sealed class ZDOMan

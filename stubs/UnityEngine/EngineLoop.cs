@@ -78,16 +78,14 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float deltaTime => unscaledDeltaTime;
-        public static int frameCount { get; private set; }
 
         internal static void Advance(float deltaTime)
         {
             unscaledDeltaTime = deltaTime;
             unscaledTime += deltaTime;
-            frameCount++;
         }
 
-        internal static void Reset() { unscaledTime = unscaledDeltaTime = 0; frameCount = 0; }
+        internal static void Reset() => unscaledTime = unscaledDeltaTime = 0;
     }
 
     public static class Input

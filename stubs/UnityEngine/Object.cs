@@ -53,8 +53,6 @@ namespace UnityEngine
                 if (!typeof(Transform).IsAssignableFrom(type)) AddComponent(type);
         }
 
-        public GameObject(string name) : this(name, Type.EmptyTypes) { }
-
         public Transform transform { get; private set; }
         public GameObject gameObject => this;
         public int layer { get; set; }
@@ -144,18 +142,15 @@ namespace UnityEngine
         internal readonly List<Transform> m_children = new List<Transform>();
         private Vector3 _localPosition;
 
-        public Transform parent { get => m_parent; set => SetParent(value); }
+        public Transform parent => m_parent;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
 
         public virtual Vector3 position
         {
             get => m_parent != null ? m_parent.position + _localPosition : _localPosition;
             set => _localPosition = m_parent != null ? value - m_parent.position : value;
         }
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         /// <summary>With worldPositionStays the world position is kept, otherwise the local one.</summary>
         public void SetParent(Transform parent, bool worldPositionStays)

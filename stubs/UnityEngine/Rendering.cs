@@ -10,19 +10,17 @@ namespace UnityEngine
     public sealed class Texture2D : Object
     {
         private readonly Color32[] _pixels;
+        private readonly int _width;
         private byte[] _uploadedRed;
 
         public Texture2D(int width, int height)
         {
-            this.width = width;
-            this.height = height;
+            _width = width;
             _pixels = new Color32[width * height];
         }
 
-        public int width { get; }
-        public int height { get; }
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
-        public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
+        public Color GetPixel(int x, int y) => _pixels[y * _width + x];
+        public void SetPixel(int x, int y, Color color) => _pixels[y * _width + x] = color;
         public void SetPixels32(Color32[] colors) => colors.CopyTo(_pixels, 0);
 
         /// <summary>Uploads the pixels; what was uploaded last is what the screen shows.</summary>
@@ -65,8 +63,7 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
-        public float aspect { get; set; } = 1920f / 1080f;
+        private const float FieldOfView = 60f, Aspect = RectTransform.ScreenWidth / RectTransform.ScreenHeight;
 
         public static Camera main
         {
@@ -83,8 +80,8 @@ namespace UnityEngine
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             Vector3 d = position - transform.position;
-            float tan = Mathf.Tan(fieldOfView * .5f * Mathf.Deg2Rad);
-            return new Vector3(.5f + d.x / (d.z * 2f * tan * aspect), .5f + d.y / (d.z * 2f * tan), d.z);
+            float tan = Mathf.Tan(FieldOfView * .5f * Mathf.Deg2Rad);
+            return new Vector3(.5f + d.x / (d.z * 2f * tan * Aspect), .5f + d.y / (d.z * 2f * tan), d.z);
         }
     }
 

@@ -74,7 +74,7 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic { }
     public sealed class Image : MaskableGraphic { }
-    public sealed class RawImage : MaskableGraphic { public Texture2D texture { get; set; } }
+    public sealed class RawImage : MaskableGraphic { }
     public sealed class RectMask2D : Behaviour { }
     public sealed class Mask : Behaviour { }
     public sealed class GraphicRaycaster : Behaviour { }
