@@ -50,7 +50,7 @@ namespace Rallevik.Tests
             using var game = Bare();
             using var hud = new FriendHud();
             Run(hud, new HudSettings { ShowWorldLabels = true }, now => new FriendView(7, "Ranger", new Vector3(0, 0, z), dead, now, 3), 10);
-            string colour = PlayerColors.Get(3).ToString();
+            string colour = (dead ? FriendHud.Fallen : PlayerColors.Get(3)).ToString();
             Assert.Matches($"\"Ranger\" {colour} .* alpha 0.9", Line("/Caption/Name"));
             Assert.Contains("\"60 m\"", Line("/Caption/Distance"));
             string marker = Line("MarkerGraphic");

@@ -274,7 +274,7 @@ namespace Rallevik.UI
             {
                 marker.Dead = view.Dead;
                 marker.ColorIndex = view.ColorIndex;
-                Color color = PlayerColors.Get(view.ColorIndex);
+                Color color = view.Dead ? Fallen : PlayerColors.Get(view.ColorIndex);
                 marker.Name.color = color;
                 marker.Icon.color = color;
             }
