@@ -38,7 +38,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>();
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), true);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"));
             Logger = new ManualLogSource(info.Name);
         }
 

@@ -82,7 +82,7 @@ namespace BepInEx.Configuration
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
         private Dictionary<(string, string), string> _stored = new Dictionary<(string, string), string>();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
             Read();

@@ -35,8 +35,8 @@ public sealed class Minimap : MonoBehaviour
     }
 
     public static Minimap instance;
-    public const int TextureSize = 2048;
-    public float m_pixelSize = 12f, m_exploreRadius = 100f, m_clickRadius = 50f;
+    private const int TextureSize = 2048;
+    private float m_pixelSize = 12f, m_exploreRadius = 100f, m_clickRadius = 50f;
     public GameObject m_largeRoot;
     public RawImage m_mapImageLarge;
     public RectTransform m_smallMarker, m_largeMarker;

@@ -17,7 +17,7 @@ public class Terminal : MonoBehaviour
     {
         private readonly ConsoleEvent _action;
 
-        public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false)
+        public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
             _action = action;
             s_commands[command] = this;
