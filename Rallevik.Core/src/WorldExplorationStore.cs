@@ -36,7 +36,7 @@ namespace Rallevik.Core
                 string.Concat("world-", worldId.ToString("X16", CultureInfo.InvariantCulture), ".rbmap"));
         }
 
-        public ExplorationLoadResult Load(long worldId, int width = 2048, int height = 2048)
+        public ExplorationLoadResult Load(long worldId, int width = ExplorationMap.DefaultSize, int height = ExplorationMap.DefaultSize)
         {
             var empty = new ExplorationMap(width, height);
             string path = GetPath(worldId);

@@ -30,7 +30,7 @@ internal sealed class MapBridge
     internal static bool Ready(Minimap? map)
     {
         // The 2048 check matches the width used to turn an index into x and y below.
-        return map != null && Generated(map) && Size(map) == 2048;
+        return map != null && Generated(map) && Size(map) == ExplorationMap.DefaultSize;
     }
 
     internal void Tick(ExplorationMap map, float budgetMs, float now)
@@ -81,8 +81,8 @@ internal sealed class MapBridge
             {
                 // Pixel index is row-major on a 2048-wide texture; for example, index 4100 maps to
                 // x 4, y 2.
-                int x = i % 2048;
-                int y = i / 2048;
+                int x = i % ExplorationMap.DefaultSize;
+                int y = i / ExplorationMap.DefaultSize;
                 Color c = fog.GetPixel(x, y);
                 c.r = 0f; // clear
                 fog.SetPixel(x, y, c);

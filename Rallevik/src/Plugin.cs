@@ -284,7 +284,8 @@ namespace Rallevik {
       _client = NewNonce();
       // Only the host mints an epoch. A client keeps 0 until Welcome supplies the host's value.
       _epoch = current.IsServer() ? NewNonce() : 0;
-      _map = new ExplorationMap(2048, 2048);
+      _map = new ExplorationMap(ExplorationMap.DefaultSize,
+                                ExplorationMap.DefaultSize);
       _bridge = current.IsDedicated() ? null : new MapBridge();
       _upload = current.IsServer() ? null : new ChunkChannel(64);
       _connected = current.IsServer();
@@ -293,7 +294,8 @@ namespace Rallevik {
         _store = new WorldExplorationStore(Path.Combine(Paths.ConfigPath,
                                                        "Rallevik", "worlds"));
         try {
-          ExplorationLoadResult load = _store.Load(world, 2048, 2048);
+          ExplorationLoadResult load = _store.Load(
+              world, ExplorationMap.DefaultSize, ExplorationMap.DefaultSize);
           _map = load.Map;
           _savedPixels = _map.ExploredCount;
           if (!string.IsNullOrEmpty(load.Warning)) {
@@ -366,7 +368,7 @@ namespace Rallevik {
         if (peer == null || !peer.IsReady() || peer != pair.Value.Connection) {
           _departed.Add(pair.Key);
         } else if (pair.Value.Presence is Presence value &&
-                   now - pair.Value.Seen < 5f && _roster.Count < 64) {
+                   now - pair.Value.Seen < 5f && _roster.Count < Wire.MaxFriends) {
           _roster.Add(value);
         }
       }
@@ -577,7 +579,7 @@ namespace Rallevik {
     /// Packets larger than 12288 bytes are rejected before decoding.
     /// </summary>
     private Packet Decode(ZPackage package) {
-      return package.Size() > 12288 ? null : Wire.Decode(package.GetArray());
+      return package.Size() > Wire.MaxBytes ? null : Wire.Decode(package.GetArray());
     }
 
     /// <summary>
@@ -609,7 +611,8 @@ namespace Rallevik {
       _savingPixels = _map.ExploredCount;
       _saveTask = Task.Run(delegate {
         try {
-          store.Save(world, ExplorationMap.FromBytes(2048, 2048, bytes));
+          store.Save(world, ExplorationMap.FromBytes(ExplorationMap.DefaultSize,
+              ExplorationMap.DefaultSize, bytes));
           return null;
         } catch (Exception error) {
           return error.Message;
@@ -735,7 +738,7 @@ namespace Rallevik {
     /// </summary>
     private void QueuePinEdit(PinEdit edit) {
       if (!_connected) { return; }
-      if (_pinEdits.Count >= 4096 && !_pinEdits.ContainsKey(edit.Id)) {
+      if (_pinEdits.Count >= SharedPinRules.MaximumRecords && !_pinEdits.ContainsKey(edit.Id)) {
         _pinBridge?.RestorePrivate(edit.Id);
         return;
       }
@@ -988,8 +991,9 @@ namespace Rallevik {
       /// </summary>
       private static void Postfix(Minimap __instance, int x, int y, bool __result) {
         if (__result && MapBridge.Ready(__instance) &&
-            x >= 0 && x < 2048 && y >= 0 && y < 2048) {
-          Instance?._map?.Reveal(y * 2048 + x);
+            x >= 0 && x < ExplorationMap.DefaultSize && y >= 0 &&
+            y < ExplorationMap.DefaultSize) {
+          Instance?._map?.Reveal(y * ExplorationMap.DefaultSize + x);
         }
       }
     }

@@ -19,7 +19,7 @@ namespace Rallevik.Networking
             if (_pending != null) { if (now < _retryAt) return null; _retryAt = now + 2; return _pending; }
             // Skips the board query when the revision has not changed since the last empty result.
             if (board.Revision == _idleRevision) return null;
-            var changes = board.ChangesAfter(_acknowledged, 32);
+            var changes = board.ChangesAfter(_acknowledged, SharedPinRules.MaximumBatch);
             if (changes.Count == 0) { _idleRevision = board.Revision; return null; }
             _retryAt = now + 2;
             // The sequence is the batch's last revision, so an acknowledgement moves the cursor

@@ -24,7 +24,7 @@ internal static class Wire
     internal const int Protocol = 2;
     internal const int MaxBytes = 12 * 1024;
     internal const int MaxFriends = 64;
-    private const int MaxBatchRecords = 32;
+    private const int MaxBatchRecords = SharedPinRules.MaximumBatch;
     private const int MaxEncodedNameBytes = 144;
     /// <summary>
     /// The second argument makes invalid byte sequences throw instead of being replaced silently.
@@ -152,7 +152,7 @@ internal static class Wire
                     var count = reader.ReadInt32();
                     // A map chunk must carry exactly 8192 data bytes, and they must be the rest of
                     // the packet. The chunk index is also held to the range 0 to MaxFriends - 1.
-                    if (packet.Chunk < 0 || packet.Chunk >= MaxFriends || count != 8192 || input.Length - input.Position != count) return null;
+                    if (packet.Chunk < 0 || packet.Chunk >= MaxFriends || count != ExplorationMap.ChunkBytes || input.Length - input.Position != count) return null;
                     packet.Data = reader.ReadBytes(count);
                     break;
                 case MessageKind.MapAck:
@@ -251,7 +251,7 @@ internal static class Wire
 
     private static bool Finite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
     private static bool Coordinate(float value) => Finite(value) && Math.Abs(value) <= 100000;
-    private static bool ValidColor(int value) => value >= 0 && value < 4096;
+    private static bool ValidColor(int value) => value >= 0 && value < SharedPinRules.MaximumOwners;
     private static bool ReadFlag(BinaryReader reader)
     {
         var value = reader.ReadByte();
