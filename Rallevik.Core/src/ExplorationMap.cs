@@ -55,10 +55,10 @@ namespace Rallevik.Core
         public bool Reveal(int pixelIndex)
         {
             ValidatePixel(pixelIndex);
-            int q = pixelIndex >> 3; byte m = (byte)(1 << (pixelIndex & 7));
-            if ((_bits[q] & m) != 0) return false;
+            int byteIndex = pixelIndex >> 3; byte mask = (byte)(1 << (pixelIndex & 7));
+            if ((_bits[byteIndex] & mask) != 0) return false;
             // The chunk revision only advances when a pixel actually changes.
-            _bits[q] |= m; ExploredCount++; _revisions[q / ChunkBytes]++; return true;
+            _bits[byteIndex] |= mask; ExploredCount++; _revisions[byteIndex / ChunkBytes]++; return true;
         }
 
         public bool Reveal(int x, int y)
@@ -196,6 +196,6 @@ namespace Rallevik.Core
         private void ValidatePixel(int index) { if ((uint)index >= (uint)PixelCount) throw new ArgumentOutOfRangeException("index"); }
         private void ValidateChunk(int index) { if ((uint)index >= (uint)ChunkCount) throw new ArgumentOutOfRangeException("index"); }
         private static byte[] BuildPopCounts()
-        { var c = new byte[256]; for (int i = 1; i < c.Length; i++) c[i] = (byte)(c[i >> 1] + (i & 1)); return c; }
+        { var counts = new byte[256]; for (int i = 1; i < counts.Length; i++) counts[i] = (byte)(counts[i >> 1] + (i & 1)); return counts; }
     }
 }

@@ -83,9 +83,9 @@ internal sealed class MapBridge
                 // x 4, y 2.
                 int x = i % ExplorationMap.DefaultSize;
                 int y = i / ExplorationMap.DefaultSize;
-                Color c = fog.GetPixel(x, y);
-                c.r = 0f; // clear
-                fog.SetPixel(x, y, c);
+                Color color = fog.GetPixel(x, y);
+                color.r = 0f; // clear
+                fog.SetPixel(x, y, color);
                 local[i] = true;
                 _textureDirty = true;
             }

@@ -143,13 +143,13 @@ namespace Rallevik {
       if (args.Args.Length > 1 &&
           string.Equals(args.Args[1], "esp",
                         StringComparison.OrdinalIgnoreCase)) {
-        string r = args.Args.Length == 3 ? args.Args[2] : "";
-        if (string.Equals(r, "on", StringComparison.OrdinalIgnoreCase) ||
-            string.Equals(r, "true", StringComparison.OrdinalIgnoreCase)) {
+        string word = args.Args.Length == 3 ? args.Args[2] : "";
+        if (string.Equals(word, "on", StringComparison.OrdinalIgnoreCase) ||
+            string.Equals(word, "true", StringComparison.OrdinalIgnoreCase)) {
           _labels.Value = true;
         } else if (string.Equals(
-            r, "off", StringComparison.OrdinalIgnoreCase) ||
-                   string.Equals(r, "false",
+            word, "off", StringComparison.OrdinalIgnoreCase) ||
+                   string.Equals(word, "false",
                                  StringComparison.OrdinalIgnoreCase)) {
           _labels.Value = false;
         } else {
@@ -171,10 +171,10 @@ namespace Rallevik {
         return "connected to host";
       }
       int peers = 0, handshakes = 0;
-      foreach (var g in _session.GetPeers()) {
-        if (!g.IsReady()) { continue; }
+      foreach (var peer in _session.GetPeers()) {
+        if (!peer.IsReady()) { continue; }
         ++peers;
-        if (_peers.TryGetValue(g.m_uid, out var r) && r.Connection == g) {
+        if (_peers.TryGetValue(peer.m_uid, out var state) && state.Connection == peer) {
           ++handshakes;
         }
       }

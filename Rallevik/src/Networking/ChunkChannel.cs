@@ -22,7 +22,7 @@ namespace Rallevik.Networking
             if (_pending != null) { if (now < _retryAt) return null; _retryAt = now + 2f; return _pending; }
             // At most one full pass, starting after the last chunk checked, so every chunk gets a
             // turn.
-            for (var checked_ = 0; checked_ < _acknowledged.Length; checked_++)
+            for (var scanned = 0; scanned < _acknowledged.Length; scanned++)
             {
                 var chunk = _cursor; _cursor = (_cursor + 1) % _acknowledged.Length;
                 var revision = map.GetChunkRevision(chunk);
