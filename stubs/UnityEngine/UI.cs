@@ -1,7 +1,6 @@
 // Stand-in for the engine's UI module (UnityEngine.UI, UnityEngine.Events): graphics that build
 // their mesh through OnPopulateMesh when marked dirty (rebuilt at the end of a frame by
 // EngineLoop), images, masks, buttons with click listeners, canvas scaler and raycaster settings.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.Events

@@ -5,7 +5,6 @@ namespace Rallevik.UI
     using HarmonyLib;
     using Splatform;
     using UnityEngine;
-    using UnityEngine.UI;
 
     public readonly struct FriendView
     {

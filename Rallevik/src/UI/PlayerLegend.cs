@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System;
 using TMPro;
-using Rallevik.Networking;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
@@ -112,7 +111,7 @@ namespace Rallevik.UI
         {
             // A negative colour index means no colour is assigned, so any tint is taken off.
             if (!enabled || colorIndex < 0 || !map) { Restore(ref _smallMarker); Restore(ref _largeMarker); return; }
-            var color = PlayerColors.Get(colorIndex)!; var small = map.m_smallMarker ? map.m_smallMarker.GetComponent<Image>() : null; var large = map.m_largeMarker ? map.m_largeMarker.GetComponent<Image>() : null;
+            var color = PlayerColors.Get(colorIndex); var small = map.m_smallMarker ? map.m_smallMarker.GetComponent<Image>() : null; var large = map.m_largeMarker ? map.m_largeMarker.GetComponent<Image>() : null;
             Apply(ref _smallMarker, small, color); Apply(ref _largeMarker, large, color);
         }
         /// <summary>
@@ -145,7 +144,7 @@ namespace Rallevik.UI
         {
             // For example, 23 entries on page 2 give start 20 and count 3.
             var start = _page * PageSize; var count = Math.Min(PageSize, Math.Max(0, _entries.Count - start));
-            for (var index = 0; index < _rows.Length; index++) { var row = _rows[index]; row.Root.gameObject.SetActive(index < count); if (index >= count) continue; var entry = _entries[start + index]; var color = PlayerColors.Get(entry.ColorIndex)!; row.Swatch.color = color; row.Name.color = color; row.Name.text = string.IsNullOrEmpty(entry.Name) ? "—" : entry.Name; row.State.text = entry.Online ? "" : "offline"; }
+            for (var index = 0; index < _rows.Length; index++) { var row = _rows[index]; row.Root.gameObject.SetActive(index < count); if (index >= count) continue; var entry = _entries[start + index]; var color = PlayerColors.Get(entry.ColorIndex); row.Swatch.color = color; row.Name.color = color; row.Name.text = string.IsNullOrEmpty(entry.Name) ? "—" : entry.Name; row.State.text = entry.Online ? "" : "offline"; }
             var paging = _entries.Count > PageSize;
             // Height is the 62 px header plus 26 px per row, plus 42 px with a pager or 12 px
             // without; 3 rows with a pager give 182.
