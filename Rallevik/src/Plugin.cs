@@ -267,7 +267,7 @@ namespace Rallevik {
     /// <summary>
     /// Returns false while no world or ready server connection exists, and tears down any previous
     /// session. A changed ZNet or world id starts a fresh session with new nonces, so packets from
-    /// the old one fail the checks above.
+    /// the old one fail the world and nonce checks in ReceiveServer and ReceiveClient.
     /// </summary>
     private bool EnsureSession() {
       ZNet current = ZNet.instance;

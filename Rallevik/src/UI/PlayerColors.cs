@@ -5,12 +5,12 @@ namespace Rallevik.UI
 {
     public static class PlayerColors
     {
-        /// <summary>
-        /// Get clamps any index to 0..4095, so indices past the palette all share the last colour.
-        /// </summary>
         public const int MaximumColors = 4096;
         private static readonly Color[] Colors = CreateColors();
 
+        /// <summary>
+        /// Get clamps any index to 0..4095, so indices past the palette all share the last colour.
+        /// </summary>
         public static Color Get(int colorIndex)
             => Colors[Mathf.Clamp(colorIndex, 0, MaximumColors - 1)];
 
